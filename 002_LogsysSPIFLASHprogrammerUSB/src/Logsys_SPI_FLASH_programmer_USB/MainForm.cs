@@ -535,14 +535,14 @@ namespace BelroRo
             {
                 control = new byte[1];
                 transfer.EndpointAddress = 0;
-                transfer.SetupPacket.Direction = USBTransferDirection.IN;
+                transfer.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
                 transfer.SetupPacket.RequestType = USBRequestType.Vendor;
                 transfer.SetupPacket.Recipient = Recipient.Device;
                 transfer.SetupPacket.bRequest = 0x20;
                 transfer.SetupPacket.wValue = (ushort)(ubrr);
                 transfer.SetupPacket.wIndex = (ushort)(mode);
                 ep0.TransferData(control, 0, control.Length, transfer, 1000);
-                if ((transfer.TransferState != USBTransferState.Successfull) || (control[0] == 0))
+                if ((transfer.TransferState != USBTransferState.Success) || (control[0] == 0))
                 {
                     isSPIOpened = false;
                     return (false);
@@ -553,7 +553,7 @@ namespace BelroRo
                 ep2.Reset();
 
                 transfer.EndpointAddress = 0;
-                transfer.SetupPacket.Direction = USBTransferDirection.OUT;
+                transfer.SetupPacket.Direction = USBTransferDirection.HostToDevice;
                 transfer.SetupPacket.RequestType = USBRequestType.Vendor;
                 transfer.SetupPacket.Recipient = Recipient.Device;
                 transfer.SetupPacket.bRequest = 0x22;
@@ -581,7 +581,7 @@ namespace BelroRo
             try
             {
                 transfer.EndpointAddress = 0;
-                transfer.SetupPacket.Direction = USBTransferDirection.OUT;
+                transfer.SetupPacket.Direction = USBTransferDirection.HostToDevice;
                 transfer.SetupPacket.RequestType = USBRequestType.Vendor;
                 transfer.SetupPacket.Recipient = Recipient.Device;
                 transfer.SetupPacket.bRequest = 0x21;
@@ -1373,7 +1373,7 @@ namespace BelroRo
             try
             {
                 transfer.EndpointAddress = 0x00;
-                transfer.SetupPacket.Direction = USBTransferDirection.OUT;
+                transfer.SetupPacket.Direction = USBTransferDirection.HostToDevice;
                 transfer.SetupPacket.RequestType = USBRequestType.Vendor;
                 transfer.SetupPacket.Recipient = Recipient.Device;
                 transfer.SetupPacket.bRequest = 0x02;
@@ -1381,7 +1381,7 @@ namespace BelroRo
                 transfer.SetupPacket.wIndex = 0;
                 ep0.TransferData(null, 0, 0, transfer, 500);
                 
-                if (transfer.TransferState != USBTransferState.Successfull)
+                if (transfer.TransferState != USBTransferState.Success)
                 {
                     return (false);
                 }
@@ -1399,7 +1399,7 @@ namespace BelroRo
             try
             {
                 transfer.EndpointAddress = 0x00;
-                transfer.SetupPacket.Direction = USBTransferDirection.OUT;
+                transfer.SetupPacket.Direction = USBTransferDirection.HostToDevice;
                 transfer.SetupPacket.RequestType = USBRequestType.Vendor;
                 transfer.SetupPacket.Recipient = Recipient.Device;
                 transfer.SetupPacket.bRequest = 0x02;
@@ -1474,15 +1474,16 @@ namespace BelroRo
 
                 LogsysUSBDeviceListItem item = logsysDevCableList[devCableBox.SelectedIndex];
                 logsysDevCable = new LogsysUSBDevice(item, pnpMsgHandler);
+                openedDevCableName = (string)devCableBox.SelectedItem;
                 logsysDevCable.DeviceRemoved += new LogsysUSBDeviceRemovedDelegate(LogsysDevCableRemovedEventHandler);
                 ep0 = logsysDevCable.ControlEndpoint;
-                ep1 = (LogsysUSBBulkEndpoint)logsysDevCable[0x01, USBEndpointDirection.OUT];
-                ep2 = (LogsysUSBBulkEndpoint)logsysDevCable[0x82, USBEndpointDirection.IN];
+                ep1 = (LogsysUSBBulkEndpoint)logsysDevCable[0x01, USBEndpointDirection.Out];
+                ep2 = (LogsysUSBBulkEndpoint)logsysDevCable[0x82, USBEndpointDirection.In];
 
                 byte[] adcConverterData = new byte[12];
 
                 ep0Transfer.EndpointAddress = 0;
-                ep0Transfer.SetupPacket.Direction = USBTransferDirection.IN;
+                ep0Transfer.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
                 ep0Transfer.SetupPacket.RequestType = USBRequestType.Vendor;
                 ep0Transfer.SetupPacket.Recipient = Recipient.Device;
                 ep0Transfer.SetupPacket.bRequest = 0x01;
@@ -1490,7 +1491,7 @@ namespace BelroRo
                 ep0Transfer.SetupPacket.wIndex = 0;
                 ep0.TransferData(adcConverterData, 0, adcConverterData.Length, ep0Transfer, 500);
 
-                if (ep0Transfer.TransferState != USBTransferState.Successfull)
+                if (ep0Transfer.TransferState != USBTransferState.Success)
                 {
                     throw new Exception();
                 }
@@ -1743,7 +1744,7 @@ namespace BelroRo
                     jtag.StateTransitionBeforeShift = true;
                     jtag.StateTransitionAfterShift = true;
                     jtag.UseCustomHeadersAndTrailers = true;
-                    jtag.TDOMode = TDOMode.ActiveLow;
+                    jtag.TDOMode = TDOMode.Read;
                     jtag.TimeOut = -1;
                     jtag.Open();
                 }
@@ -1764,8 +1765,8 @@ namespace BelroRo
                 jtag.SetTDR(null, null, null, null, 0);
                 jtag.SetTIR(null, null, null, null, 0);
                 jtag.ResetTAPController();
-                jtag.ScanDR(scanData, 0, rdData, 0, null, 0, null, 0, 32, ScanDRMode.TDOMode);
-                jtag.TDOMode = TDOMode.Normal;
+                jtag.ScanDR(scanData, 0, rdData, 0, null, 0, null, 0, 32, ScanDRMode.All);
+                jtag.TDOMode = TDOMode.ReadWrite;
                 idCode = (uint)((rdData[0] << 0) + (rdData[1] << 8) + (rdData[2] << 16) + (rdData[3] << 24));
 
                 deviceMemoryStream = CheckFPGABoard(idCode);
