@@ -30,7 +30,7 @@ namespace LogsysSPIFLASHprogrammer.Tests
         public void DataRecordsGetTheirAbsoluteAddressesAcrossAddressRecords()
         {
             string path = Write(
-                Record("0400F000DEADBEEF"),
+                Record("04F00000DEADBEEF"),
                 Record("020000040001"),
                 Record("03001000AABBCC"),
                 Record("020000021000"),
