@@ -21,6 +21,7 @@ namespace LogsysSPIFLASHprogrammer.Tests
 
         // Answer given to the message boxes, whose texts are kept.
         public DialogResult Answer = DialogResult.OK;
+        public string FileName;
         public readonly List<string> Messages = new List<string>();
 
         private readonly System.Windows.Forms.Timer dialogTimer = new System.Windows.Forms.Timer();
@@ -42,9 +43,21 @@ namespace LogsysSPIFLASHprogrammer.Tests
                 {
                     FieldInfo text = dialog.GetType().GetField("msgbox_text", Private);
                     Messages.Add(text != null ? (string)text.GetValue(dialog) : dialog.Text);
+                    if (FileName != null)
+                    {
+                        // Types the name into the file dialog's name box and presses its accept button.
+                        Descendants(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = FileName;
+                        dialog.AcceptButton.PerformClick();
+                        continue;
+                    }
                     dialog.DialogResult = Answer;
                 }
             }
+        }
+
+        private static IEnumerable<Control> Descendants(Control control)
+        {
+            return control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
         }
 
         // Runs a test body on a thread of its own, as the program runs its window.

@@ -290,6 +290,24 @@ namespace LogsysSPIFLASHprogrammer.Tests
         }
 
         [Fact]
+        public void ChooseAFileWithTheBoardsFilterTicksSwapBitsForItsBitSwappedFiles()
+        {
+            FormDriver.Run(() =>
+            {
+                Plug("EP3C10", "W25X40");
+                using (FormDriver driver = Connect())
+                {
+                    driver.FileName = TempFile(".rbf", new byte[1]);
+                    driver.Click("openFileButton_Click");
+
+                    Assert.StartsWith("Binary configuration files (*.rbf)|*.rbf|", driver.Get<OpenFileDialog>("openFileDialog1").Filter);
+                    Assert.Equal(driver.FileName, driver.Get<TextBox>("fileNameBox").Text);
+                    Assert.True(driver.Get<CheckBox>("swapBitsCheckBox").Checked);
+                }
+            });
+        }
+
+        [Fact]
         public void AMissingFileIsReported()
         {
             FormDriver.Run(() =>
