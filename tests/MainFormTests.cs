@@ -172,6 +172,9 @@ namespace LogsysSPIFLASHprogrammer.Tests
                     Assert.Equal(0, cable.Flash[0x2FFF]);
                     Assert.All(Read(cable, 0x3000, 0x2000), b => Assert.Equal(0xFF, b));
                     Assert.Equal(0, cable.Flash[0x5000]);
+
+                    driver.Get<AddressUpDown>("eraseLowAddressBox").Value = 0x7F000;
+                    Assert.Equal(4m, driver.Get<NumericUpDown>("eraseSizeBox").Maximum);
                 }
             });
         }

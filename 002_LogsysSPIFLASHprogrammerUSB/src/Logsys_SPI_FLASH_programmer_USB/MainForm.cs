@@ -351,7 +351,7 @@ namespace BelroRo
             else
             {
                 eraseHighAddressBox.Minimum = eraseLowAddressBox.Value + (minErasableBlockSize - 1);
-                eraseSizeBox.Maximum = spiFLASHSize * 1024L - eraseLowAddressBox.Value - 1;
+                eraseSizeBox.Maximum = (spiFLASHSize * 1024L - eraseLowAddressBox.Value) / 1024;
                 decimal size = (eraseHighAddressBox.Value - eraseLowAddressBox.Value + 1) / 1024;
                 if (eraseSizeBox.Value != size)
                 {
