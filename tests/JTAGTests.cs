@@ -196,6 +196,9 @@ namespace LogsysSPIFLASHprogrammer.Tests
                 isThere(S.PauseDR);
                 jtag.SetTAPControllerState(new[] { 1, 2, 3, 5, 6, 6 });
                 isThere(S.PauseDR);
+                jtag.Close();
+                jtag.Open();
+                isThere(S.TestLogicReset);
             }
         }
     }

@@ -107,6 +107,7 @@ namespace LogsysSPIFLASHprogrammer.Tests
 
                     Assert.Equal("Not connected", driver.Status);
                     Assert.Equal("Error: Unknown FPGA board or the power supply is off.", driver.Messages.Last());
+                    Assert.Null(driver.Get<LogsysUSBDevice>("logsysDevCable"));
                     Assert.True(driver.Get<ToolStripButton>("connectButton").Enabled);
                 }
             });
@@ -211,6 +212,15 @@ namespace LogsysSPIFLASHprogrammer.Tests
                     Assert.Equal(data, Read(cable, 0x1234, data.Length));
                     Assert.Equal(0xFF, cable.Flash[0x1233]);
                 }
+
+                cable = Plug("EP3C10", "W25X40");
+                using (FormDriver driver = Connect())
+                {
+                    Program(driver, TempFile(".rbf", data), 0x7FF00, 1);
+
+                    Assert.Empty(driver.Messages);
+                    Assert.Equal(data.Take(256), Read(cable, 0x7FF00, 256));
+                }
             });
         }
 
@@ -250,6 +260,14 @@ namespace LogsysSPIFLASHprogrammer.Tests
                     Assert.Empty(driver.Messages);
                     Assert.Equal(new byte[] { 0xA1, 0xA2, 0xA3, 0xA4 }, Read(cable, 0x100, 4));
                     Assert.Equal(new byte[] { 0xB1, 0xB2 }, Read(cable, 0x2FFFE, 2));
+
+                    Program(driver, HEXFileTests.Write(
+                        HEXFileTests.Record("020000040007"),
+                        HEXFileTests.Record("04FFFE00C1C2C3C4"),
+                        HEXFileTests.Record("00000001")), -1, 1);
+
+                    Assert.Empty(driver.Messages);
+                    Assert.Equal(new byte[] { 0xC1, 0xC2 }, Read(cable, 0x7FFFE, 2));
                 }
             });
         }

@@ -914,7 +914,7 @@ namespace LogsysDevCable
                 while (true)
                 {
                     // Check JTAG chain length...
-                    if (++loop > maxJTAGDeviceNumber)
+                    if (++loop > maxJTAGDeviceNumber + 1)
                     {
                         Close(false);
                         throw new JTAGException("JTAG chain contains too many devices.");
@@ -975,6 +975,9 @@ namespace LogsysDevCable
                 Close(false);
                 throw;
             }
+
+            // Save state...
+            currentState = TAPControllerState.TestLogicReset;
 
             // Set opened flag...
             isOpened = true;
@@ -2137,7 +2140,7 @@ namespace LogsysDevCable
             int commTimeOut = -1;
 
             if (timeOut > -1)
-                commTimeOut += timeOut + (int) ((double) clkCount / tckFrequency * 1e3);
+                commTimeOut = timeOut + (int) ((double) clkCount / tckFrequency * 1e3);
 
             if (currentState == TAPControllerState.TestLogicReset)
                 bits = 0x40;

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace BelroRo
@@ -196,7 +197,7 @@ namespace BelroRo
 				(e.KeyCode >= Keys.NumPad0 && e.KeyCode <= Keys.NumPad9) ||
 				(e.KeyCode >= Keys.A && e.KeyCode <= Keys.F))
 			{
-				if (Text.Length < numberOfDigits)
+				if (Text.Length - Controls.OfType<TextBox>().First().SelectionLength < numberOfDigits)
 				{
 					isInvalidKeyPressed = false;
 				}

@@ -964,7 +964,7 @@ namespace BelroRo
                         int endPage = ((configurationStartAddress + (int)record.startAddress + record.dataSize - 1) | (minErasableBlockSize - 1));
                         if (startPage < userMemoryFLASHSize)
                         {
-                            while (startPage <= endPage)
+                            while ((startPage <= endPage) && (startPage < userMemoryFLASHSize))
                             {
                                 erasableBlocks[startPage / minErasableBlockSize] = true;
                                 startPage += minErasableBlockSize;
@@ -976,7 +976,7 @@ namespace BelroRo
                         endPage = ((configurationStartAddress + (int)record.startAddress + record.dataSize - 1) | 0xFF);
                         if (startPage < userMemoryFLASHSize)
                         {
-                            while (startPage <= endPage)
+                            while ((startPage <= endPage) && (startPage < userMemoryFLASHSize))
                             {
                                 pages[startPage / 256] = true;
                                 startPage += 256;
@@ -1019,7 +1019,7 @@ namespace BelroRo
                     int endPage = ((configurationStartAddress + fileLen - 1) | (minErasableBlockSize - 1));
                     if (startPage < userMemoryFLASHSize)
                     {
-                        while (startPage <= endPage)
+                        while ((startPage <= endPage) && (startPage < userMemoryFLASHSize))
                         {
                             erasableBlocks[startPage / minErasableBlockSize] = true;
                             startPage += minErasableBlockSize;
@@ -1031,7 +1031,7 @@ namespace BelroRo
                     endPage = ((configurationStartAddress + fileLen - 1) | 0xFF);
                     if (startPage < userMemoryFLASHSize)
                     {
-                        while (startPage <= endPage)
+                        while ((startPage <= endPage) && (startPage < userMemoryFLASHSize))
                         {
                             pages[startPage / 256] = true;
                             startPage += 256;
@@ -1513,6 +1513,11 @@ namespace BelroRo
             }
             catch (Exception)
             {
+                if (logsysDevCable != null)
+                {
+                    logsysDevCable.Close();
+                    logsysDevCable = null;
+                }
                 devCableBox.Enabled = true;
                 clkFrequencyBox.Enabled = true;
                 connectButton.Enabled = true;
@@ -1807,6 +1812,20 @@ namespace BelroRo
             }
             catch (Exception e)
             {
+                if (jtag != null)
+                {
+                    jtag.Close();
+                    jtag = null;
+                }
+                CloseSPI(transfer);
+                if (switchPowerOn)
+                {
+                    PowerOff(transfer);
+                }
+                logsysDevCable.Close();
+                logsysDevCable = null;
+                ep0 = null;
+
                 SetInformationText(0, "-");
                 SetInformationText(1, "-");
                 SetInformationText(3, "-");
