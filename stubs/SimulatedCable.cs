@@ -30,7 +30,7 @@ namespace LogsysUSB
         private const int StatusCanceled = unchecked((int) 0xC0010000);   // USBD_STATUS_CANCELED
 
         /// <summary>
-        /// ADC reading of a live 5 V line (raw x 0.0025024437927663734 x 3 = 5.0 V).
+        /// ADC reading of a live 5 V line (raw x 2.56 / 1023 x 3 = 5.0 V).
         /// </summary>
         private const int FiveVoltReading = 666;
 

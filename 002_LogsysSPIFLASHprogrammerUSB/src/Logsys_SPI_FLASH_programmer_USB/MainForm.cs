@@ -817,7 +817,7 @@ namespace BelroRo
                 wrData[2] = (byte)(address);
 
                 SendSPIFlashCommand(SpiFLASHCommand.WriteEnable);
-                if (minErasableBlockSize == 65535)
+                if (minErasableBlockSize == 64 * 1024)
                 {
                     // Erase 64-KByte blocks
                     SendSPIFlashCommand(SpiFLASHCommand.Erase64KByte, wrData, rdData);
@@ -1377,7 +1377,7 @@ namespace BelroRo
                 transfer.SetupPacket.RequestType = USBRequestType.Vendor;
                 transfer.SetupPacket.Recipient = Recipient.Device;
                 transfer.SetupPacket.bRequest = 0x02;
-                transfer.SetupPacket.wValue = unchecked((ushort)(1));
+                transfer.SetupPacket.wValue = 1;
                 transfer.SetupPacket.wIndex = 0;
                 ep0.TransferData(null, 0, 0, transfer, 500);
                 
@@ -1496,7 +1496,7 @@ namespace BelroRo
                     throw new Exception();
                 }
 
-                double voltage = 0.0025024437927663734 * (adcConverterData[0] + (adcConverterData[1] << 8)) * 3.0;
+                double voltage = 2.56 / 1023 * (adcConverterData[0] + (adcConverterData[1] << 8)) * 3.0;
                 switchPowerOn = false;
                 if (voltage < 4.0)
                 {
@@ -1720,7 +1720,7 @@ namespace BelroRo
             LogsysUSBTransfer transfer = new LogsysUSBTransfer();
             LogsysDevCable_JTAG jtag = null;
             SVFFile svf = null;
-            int spiClkUBBR;
+            int spiClkUBRR;
             MemoryStream deviceMemoryStream = null;
 
             try
@@ -1795,8 +1795,8 @@ namespace BelroRo
                 jtag.Close();
                 jtag = null;
 
-                spiClkUBBR = (1 << spiClkFrequency) - 1;
-                if (!OpenSPI(spiClkUBBR, 0, transfer))
+                spiClkUBRR = (1 << spiClkFrequency) - 1;
+                if (!OpenSPI(spiClkUBRR, 0, transfer))
                 {
                     throw new Exception("Unable to open the SPI function.");
                 }
