@@ -877,7 +877,7 @@ namespace LogsysDevCable
             // Get endpoints...
             ep0 = usbDevice.ControlEndpoint;
             epOut = (LogsysUSBBulkEndpoint) usbDevice[1, USBEndpointDirection.Out];
-            epIn = (LogsysUSBBulkEndpoint) usbDevice[130, USBEndpointDirection.In];
+            epIn = (LogsysUSBBulkEndpoint) usbDevice[0x82, USBEndpointDirection.In];
 
             // Enable JTAG interface...
             if (!EnableJTAGInterface(JTAGFunction.ReadWrite))
@@ -2140,7 +2140,7 @@ namespace LogsysDevCable
             int commTimeOut = -1;
 
             if (timeOut > -1)
-                commTimeOut = timeOut + (int) ((double) clkCount / tckFrequency * 1e3);
+                commTimeOut = timeOut + (int) (clkCount / tckFrequency * 1e3);
 
             if (currentState == TAPControllerState.TestLogicReset)
                 bits = 0x40;
@@ -2283,7 +2283,7 @@ namespace LogsysDevCable
 
             // Set endpoint addresses (allocations in loops should be prevented)
             epOutTransfer.EndpointAddress = 1;
-            epInTransfer.EndpointAddress = 130;
+            epInTransfer.EndpointAddress = 0x82;
                          
             // Start asynchronous transfer
             bool successOut = epOut.BeginTransfer(wrData, 0, wrData.Length, epOutTransfer);
@@ -2728,7 +2728,7 @@ namespace LogsysDevCable
                     dest[destOffset++] = (byte)(tdi[tdiOffset++] & sBitMask);
                     if (this.tdoMode == TDOMode.ReadWrite)
                     {
-                        dest[destOffset++] = (byte)0;
+                        dest[destOffset++] = 0;
                         dest[destOffset++] = 0;
                     }
 
